@@ -42,7 +42,7 @@ namespace FinworkService
             });
         }
 
-        private static IContainer BuildContainer()
+        internal static IContainer BuildContainer()
         {
             var builder = new ContainerBuilder();
             builder.RegisterModule(new SerilogModule());
