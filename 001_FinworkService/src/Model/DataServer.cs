@@ -25,8 +25,8 @@ namespace FinworkService.Model
 
 
         /// <summary>
-        /// mConnection is never assigned in this class, so the methods that use it fail unless it
-        /// is set elsewhere.
+        /// mConnection is the shared connection for transactions, made where the connection string
+        /// is read.
         /// </summary>
         private static string mConnectionString = "";
         private static OleDbConnection mConnection = null;
@@ -73,6 +73,7 @@ namespace FinworkService.Model
             GetPrivateProfileString("DataBase", "Nome", "", sb, 255, Application.StartupPath + @"\swdataserver.ini");
 
             mConnectionString = sb.ToString();
+            mConnection = new OleDbConnection(mConnectionString);
         }
 
         public static bool OpenConnection()
@@ -217,9 +218,8 @@ namespace FinworkService.Model
                     // identifiers.
                     OleDbDataAdapter oda = new OleDbDataAdapter("SELECT * FROM " + TableName + " WHERE " + IdColumn + "=" + Id.ToString(), conn);
                     oda.Fill(ds);
-                    // The adapter names the first result table "Table", so this lookup works only
-                    // if TableName is "Table"; otherwise it is null and the method returns false.
-                    DataTable loTable = ds.Tables[TableName];
+                    // The adapter names the first result table "Table", not TableName.
+                    DataTable loTable = ds.Tables[0];
                     DataRow newRow = loTable.NewRow();
                     DataRow drCurrent = loTable.Rows[0];
                     newRow.ItemArray = drCurrent.ItemArray.Clone() as object[];
@@ -228,9 +228,9 @@ namespace FinworkService.Model
                     {
                         newRow[pair.Key] = pair.Value;
                     }
-                    // Update needs insert commands, which an adapter without a command builder
-                    // does not have.
-                    oda.Update(new DataRow[] { newRow });
+                    // The copy is written by Insert, one parameter per column.
+                    if (Insert(TableName, loTable.Columns.Cast<DataColumn>().Select(c => "[" + c.ColumnName + "]").ToArray(), newRow.ItemArray, false) < 0)
+                        return false;
                 }
             }
             catch (Exception ex)
@@ -413,10 +413,9 @@ namespace FinworkService.Model
                         cn.Open();
                         if (cn.State == ConnectionState.Open)
                         {
-                            cmd.Connection = cn;
-                            // The current transaction belongs to the shared connection, not this
-                            // new one, so attaching it makes execution fail and the method return
-                            // -1.
+                            // An open transaction belongs to the shared connection, so the insert
+                            // runs there while it lasts.
+                            cmd.Connection = mCurrentTransaction != null ? mConnection : cn;
                             if (mCurrentTransaction != null)
                                 cmd.Transaction = mCurrentTransaction;
                             cmd.ExecuteNonQuery();

@@ -1,0 +1,1 @@
+CREATE TABLE Master (NomeInstallazione TEXT, OraBackup DATETIME);
