@@ -4,6 +4,7 @@ using Microsoft.Azure.Storage.Blob;
 using Serilog;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.OleDb;
 using System.IO;
 using System.IO.Compression;
@@ -79,7 +80,7 @@ namespace FinworkService.Repository
                     return;
                 }
 
-                var azureConn = "DefaultEndpointsProtocol=https;AccountName=<account-name>;AccountKey=<account-key>;EndpointSuffix=core.windows.net";
+                var azureConn = ConfigurationManager.AppSettings["StorageConnectionString"];
                 var account = CloudStorageAccount.Parse(azureConn);
                 var blobClient = account.CreateCloudBlobClient();
                 var container = blobClient.GetContainerReference("finwork");

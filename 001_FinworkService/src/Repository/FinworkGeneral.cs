@@ -45,12 +45,10 @@ namespace FinworkService.Repository
 
 
 
-            // The filter is Started.txt while deletes use started.txt; this matches only because
-            // Windows file names ignore case.
             var watcher = new FileSystemWatcher
             {
                 Path = path1,
-                Filter = "Started.txt"
+                Filter = "started.txt"
             };
 
             watcher.Created += OnFinworkPartito;

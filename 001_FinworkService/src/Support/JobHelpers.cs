@@ -162,15 +162,13 @@ namespace FinworkService.Support
             {
                 var obj = await _scheduler.GetTrigger(new TriggerKey(name, group));
 
-                // The new trigger gets no explicit identity; Quartz replaces the old trigger by
-                // obj.Key and uses the new one's generated key, so later lookups by name and group
-                // may not find it.
+                // The new trigger keeps the name and group, so later lookups by them find it.
                 var newTrigger = TriggerBuilder.Create()
                 .WithDailyTimeIntervalSchedule(s => s
                 .WithIntervalInHours(24)
                 .OnEveryDay()
                 .StartingDailyAt(TimeOfDay.HourAndMinuteOfDay(Orario.Hours, Orario.Minutes)))
-                .Build();
+                .WithIdentity(name, group).Build();
 
                 await _scheduler.RescheduleJob(obj.Key, newTrigger);
 
