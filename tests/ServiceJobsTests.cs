@@ -1,9 +1,14 @@
 using Autofac;
 using FinworkService;
+using FinworkService.Repository;
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Blob;
 using Quartz;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -81,6 +86,40 @@ namespace BackEnd.Tests
                     gzip.CopyTo(unzipped);
                 Assert.Equal(File.ReadAllBytes(TestDatabase.DbFile), unzipped.ToArray());
             }
+        }
+
+        [Fact]
+        public void StartFailsWhenTheBackupCannotBeScheduled()
+        {
+            using (var container = Program.BuildContainer())
+            {
+                container.Resolve<IScheduler>().Shutdown().Wait();
+                Assert.Throws<SchedulerException>(() => container.Resolve<FinworkSvc>().Start());
+            }
+        }
+
+        class Collected : List<LogEvent>, ILogEventSink
+        {
+            public void Emit(LogEvent logEvent) => Add(logEvent);
+        }
+
+        [Fact]
+        public async Task AFailedUploadIsLogged()
+        {
+            var logged = new Collected();
+            var backup = new BackupSvc(new LoggerConfiguration().WriteTo.Sink(logged).CreateLogger(), new LocalDBSvc(Log.Logger));
+            _blobs.Delete();
+            try
+            {
+                await backup.EseguiBackupAsync();
+            }
+            finally
+            {
+                TestDatabase.Eventually(() => { try { _blobs.CreateIfNotExists(); return true; } catch (StorageException) { return false; } });
+            }
+            var error = Assert.Single(logged);
+            Assert.Equal(LogEventLevel.Error, error.Level);
+            Assert.IsType<StorageException>(error.Exception);
         }
 
         [Fact]

@@ -38,9 +38,8 @@ namespace FinworkService
         void InitScheduler()
         {
             var orarioBackup = _localDb.GetOrarioBackup();
-            // The call is not awaited, so Start returns before the job exists and any exception
-            // from it goes unobserved.
-            _jobHelpers.CreateScheduledJobAsync<Jobs.BackupJob>("backup", "finwork", orarioBackup.Hours, orarioBackup.Minutes, false);
+            // Start waits for the job, so a scheduling failure is thrown to the service host.
+            _jobHelpers.CreateScheduledJobAsync<Jobs.BackupJob>("backup", "finwork", orarioBackup.Hours, orarioBackup.Minutes, false).GetAwaiter().GetResult();
         }
     }
 }

@@ -104,6 +104,7 @@ namespace FinworkService.Repository
             }
             catch (Exception ex)
             {
+                _log.Error(ex, "Errore durante il backup");
             }
         }
 

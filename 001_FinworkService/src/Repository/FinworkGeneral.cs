@@ -19,6 +19,7 @@ namespace FinworkService.Repository
         TimeSpan _orarioBackup;
         ILocalDBSvc _localDBSvc;
         IJobHelpers _jobHelpers;
+        FileSystemWatcher _watcher;
 
         public FinworkGeneral(ILocalDBSvc localDBSvc, IJobHelpers jobHelpers)
         {
@@ -52,7 +53,8 @@ namespace FinworkService.Repository
             };
 
             watcher.Created += OnFinworkPartito;
-            // The watcher is held only by this local variable and the event subscription.
+            // The field keeps the watcher alive as long as the service.
+            _watcher = watcher;
             watcher.EnableRaisingEvents = true;            
         }
 

@@ -151,7 +151,7 @@ namespace FinworkService.Support
             {
                 // Any failure, including a missing trigger, is logged and reported as false rather
                 // than thrown.
-                _log.Error("Impossibile rischedulare il lavoro, trigger: " + name);
+                _log.Error(ex, "Impossibile rischedulare il lavoro, trigger: " + name);
                 return false;
             }
         }
@@ -176,7 +176,7 @@ namespace FinworkService.Support
             }
             catch (Exception ex)
             {
-                _log.Error("Impossibile rischedulare il lavoro, trigger: " + name);
+                _log.Error(ex, "Impossibile rischedulare il lavoro, trigger: " + name);
                 return false;
             }
         }
