@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -67,7 +69,7 @@ namespace BackEnd.Tests
             _finwork = Process.Start(new ProcessStartInfo(finwork, "600") { UseShellExecute = false });
         }
 
-        int RunUpdater()
+        int RunUpdater(int? proxyPort = null)
         {
             var start = new ProcessStartInfo("mono", "FnRalnezoAgende.exe")
             {
@@ -76,7 +78,7 @@ namespace BackEnd.Tests
                 RedirectStandardError = true
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["http_proxy"] = $"http://127.0.0.1:{_port}";
+            start.EnvironmentVariables["http_proxy"] = $"http://127.0.0.1:{proxyPort ?? _port}";
             using (var updater = Process.Start(start))
             {
                 updater.StandardError.ReadToEnd();
@@ -123,6 +125,36 @@ namespace BackEnd.Tests
             Assert.Equal("local", File.ReadAllText(Path.Combine(SkAzure, "OMAzure.dll")));
             Assert.False(File.Exists(Path.Combine(Finwork, "FnRalnezoAgende.txt")));
             Assert.Equal("local zip", File.ReadAllText(Path.Combine(Updater, "ICSharpCode.SharpZipLib.dll")));
+        }
+
+        [Fact]
+        public void ADownloadCutShortLeavesTheOldCopy()
+        {
+            Directory.CreateDirectory(SkAzure);
+            File.WriteAllText(Path.Combine(SkAzure, "OMControls.dll"), "old");
+            StartFinwork();
+            // An update server that says every file is newer and drops each download halfway.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                    using (var client = listener.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    {
+                        var reader = new StreamReader(stream);
+                        var head = reader.ReadLine().StartsWith("HEAD");
+                        while (reader.ReadLine() != "") { }
+                        var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: " + (head ? "0\r\n\r\n" : "100\r\n\r\nhalf"));
+                        stream.Write(reply, 0, reply.Length);
+                    }
+            });
+
+            RunUpdater(((IPEndPoint)listener.LocalEndpoint).Port);
+            listener.Stop();
+
+            Assert.Equal("old", File.ReadAllText(Path.Combine(SkAzure, "OMControls.dll")));
+            Assert.Contains("Errore da Url: 'SkAzure/OMControls.dll'", File.ReadAllText(Path.Combine(Finwork, "FnRalnezoAgende.txt")));
         }
 
         [Fact]

@@ -109,19 +109,21 @@ namespace FnRalnezoAgende
                 {
                     File.Copy(_fnPath + "\\" + _skAzurePath + "\\ICSharpCode.SharpZipLib.dll", currImgName + "\\ICSharpCode.SharpZipLib.dll");
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    LogMgr.ScriviLog("Errore copia ICSharpCode.SharpZipLib.dll: " + ex.Message);
                 }
             }
         }
 
         private static async Task<bool> NecessarioAggiornare(string url, string refFilePath)
         {
-            HttpRequestMessage reqMsg = new HttpRequestMessage(HttpMethod.Head, url);
-            reqMsg.Headers.IfModifiedSince = File.GetLastWriteTime(refFilePath);
-            HttpResponseMessage response = await _client.SendAsync(reqMsg);
-
-            return response.StatusCode == HttpStatusCode.OK;
+            using (HttpRequestMessage reqMsg = new HttpRequestMessage(HttpMethod.Head, url))
+            {
+                reqMsg.Headers.IfModifiedSince = File.GetLastWriteTime(refFilePath);
+                using (HttpResponseMessage response = await _client.SendAsync(reqMsg))
+                    return response.StatusCode == HttpStatusCode.OK;
+            }
         }
 
         private static async Task<bool> DownloadFile(string url, string filePath)
@@ -129,9 +131,11 @@ namespace FnRalnezoAgende
             LogMgr.ScriviLog($"Download da Url: '{url}', FilePath: '{filePath}'");
             try
             {
-                Stream reader = await _client.GetStreamAsync(url);
+                // The whole file is read before the old copy is replaced, so a broken download
+                // leaves the old copy as it was.
+                byte[] content = await _client.GetByteArrayAsync(url);
                 using (FileStream updFile = new FileStream(filePath, FileMode.Create))
-                    await reader.CopyToAsync(updFile);
+                    await updFile.WriteAsync(content, 0, content.Length);
             }
             catch (Exception ex)
             {

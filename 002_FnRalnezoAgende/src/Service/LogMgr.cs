@@ -22,10 +22,9 @@ namespace FnRalnezoAgende.Service
         /// <param name="szLogStr"></param>
         public static void ScriviLog(string szLogStr)
         {
+            StreamWriter myStreamWriter = null;
             try
             {
-                StreamWriter myStreamWriter = null;
-
                 myStreamWriter = new StreamWriter(new FileStream(_fnPath + "\\FnRalnezoAgende.txt",
                                                                   FileMode.OpenOrCreate,
                                                                   FileAccess.Write));
@@ -39,6 +38,10 @@ namespace FnRalnezoAgende.Service
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                myStreamWriter?.Close();
             }
         }
     }
