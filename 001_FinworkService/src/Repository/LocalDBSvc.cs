@@ -28,11 +28,11 @@ namespace FinworkService.Repository
             try
             {
                 string NomeInstallazione = "";
-                using (var tableXBRL = DataServer.GetDataTable("SELECT * FROM Master"))
+                using (var tableMaster = DataServer.GetDataTable("SELECT * FROM Master"))
                 {
                     // An empty Master table throws here and ends in the catch, giving an empty
                     // name.
-                    NomeInstallazione = tableXBRL.Rows[0]["NomeInstallazione"].ToString();
+                    NomeInstallazione = tableMaster.Rows[0]["NomeInstallazione"].ToString();
                 }
 
                 return NomeInstallazione;
@@ -50,11 +50,11 @@ namespace FinworkService.Repository
             {
                 TimeSpan orarioBackup = new TimeSpan(0, 0, 0);
 
-                using (var tableXBRL = DataServer.GetDataTable("SELECT * FROM Master"))
+                using (var tableMaster = DataServer.GetDataTable("SELECT * FROM Master"))
                 {
                     // OraBackup is read as a date-time and only its hour and minute are kept, e.g.
                     // 1899-12-30 02:30 gives 02:30.
-                    var value = Convert.ToDateTime(tableXBRL.Rows[0]["OraBackup"]);
+                    var value = Convert.ToDateTime(tableMaster.Rows[0]["OraBackup"]);
                     orarioBackup = new TimeSpan(value.Hour, value.Minute, 0);
                 }
 
