@@ -32,12 +32,12 @@ namespace FinworkService.Repository
             _orarioBackup = _localDBSvc.GetOrarioBackup();
 
 
-            var path1 = new DirectoryInfo(Path.GetDirectoryName(DataServer.GetDbPath())).Parent.FullName.ToString() + "\\";
+            var markerFolder = new DirectoryInfo(Path.GetDirectoryName(DataServer.GetDbPath())).Parent.FullName + "\\";
             try
             {
                 // Removes a stale marker so only a file created after the service starts raises an
                 // event.
-                File.Delete(path1 + "started.txt");
+                File.Delete(markerFolder + "started.txt");
             }
             catch (Exception ex)
             {
@@ -46,16 +46,15 @@ namespace FinworkService.Repository
 
 
 
-            var watcher = new FileSystemWatcher
+            // The field keeps the watcher alive as long as the service.
+            _watcher = new FileSystemWatcher
             {
-                Path = path1,
+                Path = markerFolder,
                 Filter = "started.txt"
             };
 
-            watcher.Created += OnFinworkPartito;
-            // The field keeps the watcher alive as long as the service.
-            _watcher = watcher;
-            watcher.EnableRaisingEvents = true;            
+            _watcher.Created += OnFinworkPartito;
+            _watcher.EnableRaisingEvents = true;            
         }
 
         private void OnFinworkPartito(object source, FileSystemEventArgs e)
@@ -75,7 +74,7 @@ namespace FinworkService.Repository
             {
                 // Deleting the marker lets the next application start create it again and raise
                 // Created.
-                File.Delete(new DirectoryInfo(Path.GetDirectoryName(DataServer.GetDbPath())).Parent.FullName.ToString() + "\\started.txt");
+                File.Delete(new DirectoryInfo(Path.GetDirectoryName(DataServer.GetDbPath())).Parent.FullName + "\\started.txt");
             }
             catch (Exception ex)
             {
