@@ -138,12 +138,12 @@ namespace FinworkService.Support
         {
             try
             {
-                var obj = await _scheduler.GetTrigger(new TriggerKey(name, group));
+                var oldTrigger = await _scheduler.GetTrigger(new TriggerKey(name, group));
                 // Rebuilding from the existing trigger keeps its schedule and key, which resets
                 // its fire times.
-                var newTrigger = obj.GetTriggerBuilder().Build();
+                var newTrigger = oldTrigger.GetTriggerBuilder().Build();
 
-                await _scheduler.RescheduleJob(obj.Key, newTrigger);
+                await _scheduler.RescheduleJob(oldTrigger.Key, newTrigger);
 
                 return true;
             }
@@ -160,7 +160,7 @@ namespace FinworkService.Support
         {
             try
             {
-                var obj = await _scheduler.GetTrigger(new TriggerKey(name, group));
+                var oldTrigger = await _scheduler.GetTrigger(new TriggerKey(name, group));
 
                 // The new trigger keeps the name and group, so later lookups by them find it.
                 var newTrigger = TriggerBuilder.Create()
@@ -170,7 +170,7 @@ namespace FinworkService.Support
                 .StartingDailyAt(TimeOfDay.HourAndMinuteOfDay(Orario.Hours, Orario.Minutes)))
                 .WithIdentity(name, group).Build();
 
-                await _scheduler.RescheduleJob(obj.Key, newTrigger);
+                await _scheduler.RescheduleJob(oldTrigger.Key, newTrigger);
 
                 return true;
             }
