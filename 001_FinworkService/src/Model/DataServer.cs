@@ -260,10 +260,8 @@ namespace FinworkService.Model
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string a = e.Message;
-
                 return false;
             }
 
@@ -316,9 +314,8 @@ namespace FinworkService.Model
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                e.ToString();
                 return false;
             }
             // Success means at least one row changed; an update matching no row returns false.
@@ -368,9 +365,8 @@ namespace FinworkService.Model
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                e.ToString();
                 return false;
             }
             if (i > 0)
@@ -433,9 +429,8 @@ namespace FinworkService.Model
                     }
                 }
             }
-            catch (Exception mex)
+            catch (Exception)
             {
-                string errorMsg = mex.Message;
                 return -1;
             }
             return retVal;
