@@ -97,17 +97,17 @@ namespace FnRalnezoAgende
 
 
         /// <summary>
-        /// Copia del file System.SharpZip nella cartella di lavoro
+        /// Copia del file ICSharpCode.SharpZipLib.dll nella cartella di lavoro
         /// </summary>
         private static void CheckSharpZip()
         {
-            string currImgName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string currFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            if (!File.Exists(currImgName + @"\ICSharpCode.SharpZipLib.dll"))
+            if (!File.Exists(currFolder + @"\ICSharpCode.SharpZipLib.dll"))
             {
                 try
                 {
-                    File.Copy(_fnPath + "\\" + _skAzurePath + "\\ICSharpCode.SharpZipLib.dll", currImgName + "\\ICSharpCode.SharpZipLib.dll");
+                    File.Copy(_fnPath + "\\" + _skAzurePath + "\\ICSharpCode.SharpZipLib.dll", currFolder + "\\ICSharpCode.SharpZipLib.dll");
                 }
                 catch (Exception ex)
                 {

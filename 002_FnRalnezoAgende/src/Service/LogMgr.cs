@@ -10,10 +10,10 @@ namespace FnRalnezoAgende.Service
         /// <summary>
         /// Inizializzazione percorso di Finwork
         /// </summary>
-        /// <param name="npPath"></param>
-        public static void Init(string npPath)
+        /// <param name="fnPath"></param>
+        public static void Init(string fnPath)
         {
-            _fnPath = npPath;
+            _fnPath = fnPath;
         }
 
         /// <summary>
